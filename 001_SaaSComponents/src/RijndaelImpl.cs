@@ -176,10 +176,10 @@ public class RijndaelImpl
         // plaintext is never longer than ciphertext.
         byte[] plainTextBytes = new byte[strEncryptedText.Length];
 
-        // Start decrypting.
-        int decryptedByteCount = cryptoStream.Read(plainTextBytes,
-                                                   0,
-                                                   plainTextBytes.Length);
+        // Start decrypting; one Read may stop after the first blocks, so read up to the end.
+        int decryptedByteCount = cryptoStream.ReadAtLeast(plainTextBytes,
+                                                   plainTextBytes.Length,
+                                                   false);
 
         // Close both streams.
         memoryStream.Close();
