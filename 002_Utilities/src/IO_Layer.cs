@@ -201,10 +201,11 @@ namespace Utilities
             // sends none.
             if (data.Count > 0)
             {
-                Stream stream = mWebReq.GetRequestStream();
-                stream.Write(data.ToArray(), 0, data.Count);
-                stream.Flush();
-                stream.Close();
+                using (Stream stream = mWebReq.GetRequestStream())
+                {
+                    stream.Write(data.ToArray(), 0, data.Count);
+                    stream.Flush();
+                }
             }
 
             WebResponse response = null;
