@@ -43,9 +43,8 @@ namespace SaaSComponents
             {
                 objConfigManager = (IConfigManager)Factory.CreateComponent(typeof(ConfigManagerClass));
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string test=ex.ToString();
             }
             string DatabaseServerRedirect=objConfigManager.get_AppSetting("DatabaseServerRedirect");
             if (DatabaseServerRedirect!=null && DatabaseServerRedirect.Length>0)
@@ -331,13 +330,13 @@ namespace SaaSComponents
                 
                 for (int i = 0; i < JobIDs.Length; i++)
                 {
-                    string[] tmp = new string[1];
-                    tmp[0]=JobIDs[i];
-                    int[] int1 = new int[1];
-                    int[] int2 = new int[1];
-                    m_objJobClientImpl.GetJobsInfo(ref tmp, ref int1, ref int2);
-                    Status[i]=int1[0];
-                    Progress[i]=int2[0];
+                    string[] jobID = new string[1];
+                    jobID[0]=JobIDs[i];
+                    int[] jobStatus = new int[1];
+                    int[] jobProgress = new int[1];
+                    m_objJobClientImpl.GetJobsInfo(ref jobID, ref jobStatus, ref jobProgress);
+                    Status[i]=jobStatus[0];
+                    Progress[i]=jobProgress[0];
                 }                
             }      
         }
@@ -396,24 +395,24 @@ namespace SaaSComponents
         {
             using (new CatchLastWebException(m_lastWebException))
             {
-                string[] mybox = BuildNo.Split(',');
-                string mybuildNO = mybox[0];
-                string impl = mybox.Count() > 1 ? mybox[1] : "";
+                string[] buildParts = BuildNo.Split(',');
+                string buildNumber = buildParts[0];
+                string impl = buildParts.Count() > 1 ? buildParts[1] : "";
                 bool rtn = false;
 
                 switch (impl)
                 {
                     case "AVM0":
-                        rtn = JobClientHydrogenV2.GetIsProduction(mybuildNO);
+                        rtn = JobClientHydrogenV2.GetIsProduction(buildNumber);
                         break;
                     case "Hydrogen":
-                        rtn = JobClientHydrogen.GetIsProduction(mybuildNO);
+                        rtn = JobClientHydrogen.GetIsProduction(buildNumber);
                         break;
                     case "HydrogenV2":
-                        rtn = JobClientHydrogenV2.GetIsProduction(mybuildNO);
+                        rtn = JobClientHydrogenV2.GetIsProduction(buildNumber);
                         break;
                     default:
-                        rtn = JobClientHydrogenV2.GetIsProduction(mybuildNO);
+                        rtn = JobClientHydrogenV2.GetIsProduction(buildNumber);
                         break;
                 }
                 return rtn;
@@ -477,16 +476,15 @@ namespace SaaSComponents
         }
         protected string ResolveDBServerRedirect(String aRedirect)
         {
-            String rtnProtocol = "";
+            String rtnServer = "";
             IFileTransferManager fm = null;
             try
             {
                 fm = (IFileTransferManager)Factory.CreateComponent(typeof(FileTransferManagerClass));
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string  test = ex.ToString();
-                return rtnProtocol;
+                return rtnServer;
             }
             String tmpfile = System.IO.Path.GetTempFileName();
             String downloadname = tmpfile + aRedirect;
@@ -497,7 +495,7 @@ namespace SaaSComponents
                 {
                     if (fn.Contains("ec2"))
                     {
-                        rtnProtocol = Path.GetFileName(fn);
+                        rtnServer = Path.GetFileName(fn);
                     }
                     File.Delete(fn); 
                 }                
@@ -507,11 +505,10 @@ namespace SaaSComponents
                  File.Delete(tmpfile);
                  Directory.Delete(downloadname);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string test=ex.ToString();
             }
-            return rtnProtocol;
+            return rtnServer;
         }
     }
 }
