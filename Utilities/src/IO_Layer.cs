@@ -171,8 +171,8 @@ namespace Utilities
             }
 
             mWebReq = CreateWebRequest(uri);
-            // -1 disables the timeout, so GetRequestStream and GetResponse wait indefinitely.
-            mWebReq.Timeout = -1;
+            // Infinite disables the timeout, so GetRequestStream and GetResponse wait indefinitely.
+            mWebReq.Timeout = System.Threading.Timeout.Infinite;
             mWebReq.Method = verb;
 
             WebHeaderCollection webHeaders = mWebReq.Headers;
@@ -224,8 +224,7 @@ namespace Utilities
                 
                 // The response object goes into the result only when bReturnResponse is true;
                 // otherwise the finally block closes it.
-                IO_Result r = (bReturnResponse) ? new IO_Result(IO_Result.IO_ResultState.SUCCESS, result, response) : new IO_Result(IO_Result.IO_ResultState.SUCCESS, result);
-                return r;
+                return (bReturnResponse) ? new IO_Result(IO_Result.IO_ResultState.SUCCESS, result, response) : new IO_Result(IO_Result.IO_ResultState.SUCCESS, result);
             }
             catch (WebException e)
             {
@@ -245,8 +244,7 @@ namespace Utilities
                     sMessage = sr.ReadToEnd();
                     sr.Close();
                 }
-                IO_Result r = (bReturnResponse) ? new IO_Result(IO_Result.IO_ResultState.FAILURE, sMessage, e, response) : new IO_Result(IO_Result.IO_ResultState.FAILURE, sMessage, e);
-                return r;
+                return (bReturnResponse) ? new IO_Result(IO_Result.IO_ResultState.FAILURE, sMessage, e, response) : new IO_Result(IO_Result.IO_ResultState.FAILURE, sMessage, e);
             }
             finally
             {
