@@ -121,10 +121,7 @@ public class RijndaelImpl
         // Convert encrypted data into a base64-encoded string.
         // A common mistake would be to use an Encoding class for that.
         // In some cases it could lead to a loss of information if cipher text is normalized. 
-        string cipherText = Convert.ToBase64String(cipherTextBytes);
-
-        // Return encrypted string.
-        return cipherText;
+        return Convert.ToBase64String(cipherTextBytes);
     }
 
     /// <summary>
@@ -187,11 +184,9 @@ public class RijndaelImpl
 
         // Convert decrypted data into a string. 
         // Let us assume that the original plaintext string was UTF8-encoded.
-        string plainText = Encoding.UTF8.GetString(plainTextBytes,
-                                                   0,
-                                                   decryptedByteCount);
-
-        return plainText;
+        return Encoding.UTF8.GetString(plainTextBytes,
+                                       0,
+                                       decryptedByteCount);
     }
 
     [ComVisible(false)]
@@ -223,9 +218,7 @@ public class RijndaelImpl
                                                         m_nPasswordIterations);       // # of iterations
 
         // Create a key from the password
-        byte[] password = pdb.GetBytes(m_nKeyLength/8);
-
-        return password;
+        return pdb.GetBytes(m_nKeyLength/8);
 
     }
 
